@@ -49,26 +49,37 @@ public sealed class LocalPairing(Func<string, string, CancellationToken, Task<st
 {
     private readonly TimeSpan deadline = timeout ?? TimeSpan.FromSeconds(15);
 
-    public async Task<IResult> Handle(HttpContext context)
+    /// <summary>
+    /// Writes the answer itself, since the route maps it as a request delegate.
+    /// </summary>
+    public async Task Handle(HttpContext context)
     {
-        if (!context.Request.IsHttps) return Results.StatusCode(StatusCodes.Status403Forbidden);
-        string? ticket, verifier;
+        if (!context.Request.IsHttps) { context.Response.StatusCode = StatusCodes.Status403Forbidden; return; }
+        string? ticket = null, verifier = null;
         try
         {
             // The body is at most 4 KiB: a ticket and a verifier of at most 128 characters each.
-            if (context.Request.ContentLength is not (> 0 and <= 4096) || context.Request.ContentType?.StartsWith("application/json", StringComparison.OrdinalIgnoreCase) != true)
-                return Results.BadRequest(new { error = "Expected a small JSON body" });
-            using var body = await JsonDocument.ParseAsync(context.Request.Body, default, context.RequestAborted);
-            ticket = body.RootElement.GetProperty("ticket").GetString();
-            verifier = body.RootElement.GetProperty("verifier").GetString();
+            context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpMaxRequestBodySizeFeature>()!.MaxRequestBodySize = 4096;
+            if (context.Request.ContentType?.StartsWith("application/json", StringComparison.OrdinalIgnoreCase) == true)
+            {
+                using var body = await JsonDocument.ParseAsync(context.Request.Body, default, context.RequestAborted);
+                ticket = body.RootElement.GetProperty("ticket").GetString();
+                verifier = body.RootElement.GetProperty("verifier").GetString();
+            }
         }
-        catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException) { return Results.BadRequest(new { error = "Expected ticket and verifier" }); }
+        catch (Exception ex) when (ex is JsonException or InvalidOperationException or KeyNotFoundException or BadHttpRequestException) { }
         if (!RelayValidation.IsIdentifier(ticket) || !RelayValidation.IsIdentifier(verifier) || verifier!.Length < 32)
-            return Results.BadRequest(new { error = "Expected ticket and verifier" });
+        {
+            context.Response.StatusCode = StatusCodes.Status400BadRequest;
+            await context.Response.WriteAsJsonAsync(new { error = "Expected ticket and verifier" }, context.RequestAborted);
+            return;
+        }
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(verifier))).ToLowerInvariant();
         using var limit = CancellationTokenSource.CreateLinkedTokenSource(context.RequestAborted);
         limit.CancelAfter(deadline);
-        try { return Results.Ok(new { pairing_token = await pair(ticket!, hash, limit.Token) }); }
-        catch (Exception) when (!context.RequestAborted.IsCancellationRequested) { return Results.StatusCode(StatusCodes.Status403Forbidden); }
+        string token;
+        try { token = await pair(ticket!, hash, limit.Token); }
+        catch (Exception) when (!context.RequestAborted.IsCancellationRequested) { context.Response.StatusCode = StatusCodes.Status403Forbidden; return; }
+        await context.Response.WriteAsJsonAsync(new { pairing_token = token }, context.RequestAborted);
     }
 }
