@@ -1,9 +1,10 @@
 namespace PhotoBooth.Print.Tests;
 
 /// <summary>
-/// CupsAdapter (the macOS path) against real CUPS with its cups-pdf queues.
+/// The printer adapters against real CUPS with its cups-pdf queues: CupsAdapter (the macOS path)
+/// and WindowsSpoolerAdapter (every other system) through the PowerShell stand-in.
 /// </summary>
-public sealed class CupsAdapterTests
+public sealed class PrinterAdapterTests
 {
     static PrintJob Job(Dictionary<string, string>? options, string image) =>
         new("cups" + Guid.NewGuid().ToString("N"), "key-00000", "", "Standard", image, Support.Row("Standard", "BoothPhotos") with { DriverOptions = options }, DateTimeOffset.UtcNow, JobState.Queued);
@@ -41,5 +42,17 @@ public sealed class CupsAdapterTests
     {
         var error = Assert.Throws<ArgumentException>(() => CupsAdapter.BuildArguments(Job(new() { ["Resolution"] = "150dpi Duplex=on" }, "/nonexistent.jpg")));
         Assert.Equal("Invalid driver option", error.Message);
+    }
+
+    [Fact]
+    public async Task The_windows_spooler_adapter_prints_only_on_a_paper_the_driver_lists()
+    {
+        var image = Path.Combine(Support.NewRoot(), "photo.jpg");
+        File.WriteAllBytes(image, Support.Jpeg(600, 400));
+        var adapter = new WindowsSpoolerAdapter();
+        Assert.Equal("Accepted by Windows print spooler", await adapter.Submit(Job(null, image), default));
+        var job = Job(null, image);
+        var error = await Assert.ThrowsAsync<IOException>(() => adapter.Submit(job with { Destination = job.Destination with { Paper = "Postcard9" } }, default));
+        Assert.Contains("Declared paper size not found in installed driver", error.Message);
     }
 }
