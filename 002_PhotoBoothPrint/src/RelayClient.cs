@@ -97,9 +97,10 @@ public sealed class RelayClient
     catch(Exception ex) when(ex is InvalidDataException or ArgumentException or InvalidOperationException)
     {await transport.AcknowledgeAsync(current,new(current.DeviceId,job.JobId??"","","rejected",ex.Message),token);continue;}
     lock(sync){if(enrollment!=current)return;if(!links.Any(l=>l.JobId==job.JobId)){links.Add(new(job.JobId,local.Id,null));Save(JobsFile,links);}}}
+   var jobs=queue.Snapshot().ToDictionary(j=>j.Id);
    foreach(var link in LinksOf(current)){
-    var local=queue.Snapshot().FirstOrDefault(j=>j.Id==link.LocalJobId);if(local is null||StateWord(local.State)==link.Acknowledged)continue;
-    await transport.AcknowledgeAsync(current,new(current.DeviceId,link.JobId,local.Id,StateWord(local.State),local.Detail),token);Acknowledged(current,link.JobId,StateWord(local.State));}
+    if(!jobs.TryGetValue(link.LocalJobId,out var local))continue;var state=StateWord(local.State);if(state==link.Acknowledged)continue;
+    await transport.AcknowledgeAsync(current,new(current.DeviceId,link.JobId,local.Id,state,local.Detail),token);Acknowledged(current,link.JobId,state);}
    lock(sync)if(enrollment==current)Status=new(true,current.DeviceId,"Internet relay connected"+(waiting is null?"":" · a relay job is waiting: "+waiting));}
   catch(Exception ex) when(!token.IsCancellationRequested){lock(sync)if(enrollment==current)Status=new(true,current.DeviceId,"Internet relay unavailable: "+ex.Message);throw;}}
  /// <summary>
