@@ -8,7 +8,9 @@ namespace PhotoBooth.Print;
 /// The HTTPS client of the relay endpoint that an enrollment names. Every call is a JSON POST with
 /// the device token as bearer, `action` = prefix + verb and the scope (company_id, site_id,
 /// device_id) in the body. Redirects, cookies and decompression are off, answers are bounded and
-/// each call has a deadline. 401 and 403 throw UnauthorizedAccessException.
+/// each call has a deadline. 401 and 403 throw UnauthorizedAccessException, any other failed status
+/// HttpRequestException (the call may be made again), and an answer of another media type or too
+/// large InvalidDataException.
 /// </summary>
 public sealed class RelayHttpTransport : IRelayTransport, IDisposable
 {
@@ -69,8 +71,9 @@ public sealed class RelayHttpTransport : IRelayTransport, IDisposable
         request.Headers.Accept.Add(new(mediaType));
         using var response = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden) throw new UnauthorizedAccessException("Relay refused " + verb);
-        if (!response.IsSuccessStatusCode || response.Content.Headers.ContentType?.MediaType != mediaType || response.Content.Headers.ContentLength > limit)
-            throw new InvalidDataException("Relay " + verb + " failed (" + (int)response.StatusCode + ")");
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException("Relay " + verb + " failed (" + (int)response.StatusCode + ")", null, response.StatusCode);
+        if (response.Content.Headers.ContentType?.MediaType != mediaType || response.Content.Headers.ContentLength > limit)
+            throw new InvalidDataException("Relay " + verb + " answer is not " + mediaType + " within its limit");
         // One byte past the limit is read at most, so an oversized answer is caught early.
         using var memory = new MemoryStream();
         await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);

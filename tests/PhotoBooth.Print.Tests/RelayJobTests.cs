@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -50,6 +51,33 @@ public sealed class RelayJobTests
         var scope = await Support.SendRelayJob(enrollment.DeviceId, "Standard", "tamper:device_id=" + new string('1', 32));
         await Support.Until(() => Support.RelayAcks(hash).Result.Contains("rejected") && Support.RelayAcks(scope).Result.Contains("rejected"), "both refused");
         Assert.Empty(server.Queue.Snapshot());
+    }
+
+    /// <summary>
+    /// Answers the first download with 503, as a relay that is briefly unavailable does.
+    /// </summary>
+    sealed class FailFirstDownload() : DelegatingHandler(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
+    {
+        int downloads;
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken token) =>
+            (await request.Content!.ReadAsStringAsync(token)).Contains("print_relay_download") && Interlocked.Increment(ref downloads) == 1
+                ? new HttpResponseMessage(HttpStatusCode.ServiceUnavailable)
+                : await base.SendAsync(request, token);
+    }
+
+    [Fact]
+    public async Task A_download_that_fails_in_transit_is_taken_again_on_the_next_poll()
+    {
+        await using var server = await Support.StartServer(Support.NewRoot(), transport: new RelayHttpTransport("print_relay_", new FailFirstDownload()));
+        var enrollment = await Support.Enroll(server, waitForRegistration: false);
+        var relayJob = await Support.SendRelayJob(enrollment.DeviceId, "Standard");
+        await Support.Until(() => server.Relay.Status.Detail.StartsWith("Internet relay unavailable: Relay download failed (503)"), "the failed download shown");
+        string[] acks = [];
+        await Support.Until(() => (acks = Support.RelayAcks(relayJob).Result).Contains("submitted_to_os"), "printed on a later poll");
+        Assert.DoesNotContain("rejected", acks);
+        Assert.Contains("queued", acks);
+        Assert.Equal(["handing_to_os", "submitted_to_os"], acks[^2..]);
+        Assert.True(File.Exists(await Support.PrintedPdf(Assert.Single(server.Queue.Snapshot()))));
     }
 
     [Fact]
