@@ -52,10 +52,15 @@ public sealed class RelayClient
  {var enrollment=JsonSerializer.Deserialize<RelayEnrollment>(json)??throw new ArgumentException("Empty relay enrollment");enrollment.Validate();return enrollment;}
  public RelayEnrollment? LocalIdentity{get{lock(sync)return enrollment;}}
  public bool LocalAdmissionDenied{get{lock(sync)return deniedCertificate!=null;}}
- public bool CanAdmitLocal(string certSha256){lock(sync)return deniedCertificate!=certSha256;}
+ /// <summary>
+ /// True only while this certificate is registered for the current enrollment and the relay does
+ /// not deny it. The registration stored on disk keeps that true across restarts and while the
+ /// relay is unreachable.
+ /// </summary>
+ public bool CanAdmitLocal(string certSha256){lock(sync)return deniedCertificate!=certSha256&&RegisteredLocalIdentity(certSha256)!=null;}
  /// <summary>
  /// Runs the enqueue under the lock that enrollment changes take, so a pairing token rotated by a
- /// new identity cannot pass in between; refused while the relay denies this certificate.
+ /// new identity cannot pass in between; refused unless CanAdmitLocal.
  /// </summary>
  public PrintJob AdmitLocal(string certSha256,Func<PrintJob> enqueue){lock(sync){if(!CanAdmitLocal(certSha256))throw new UnauthorizedAccessException();return enqueue();}}
  /// <summary>

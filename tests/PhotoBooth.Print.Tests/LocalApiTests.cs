@@ -31,17 +31,22 @@ public sealed class LocalApiTests
         Assert.Equal(server.Settings.PairingToken, (await paired.EnsureSuccessStatusCode().Content.ReadFromJsonAsync<JsonElement>()).GetProperty("pairing_token").GetString());
     }
 
+    static async Task<(string State, bool Available)> Serving(HttpClient booth) =>
+        ((await booth.GetFromJsonAsync<JsonElement>("v1/status")).GetProperty("state").GetString()!,
+         (await booth.GetFromJsonAsync<JsonElement>("v1/configs")).EnumerateArray().First(c => c.GetProperty("name").GetString() == "Standard").GetProperty("available").GetBoolean());
+
     [Fact]
-    public async Task A_local_job_over_pinned_https_is_printed_and_its_replay_answers_the_same_receipt()
+    public async Task A_local_job_is_refused_until_registration_then_printed_and_its_replay_answers_the_same_receipt()
     {
         await using var server = await Support.StartServer(Support.NewRoot());
         var booth = Support.Booth(server, server.Settings.PairingToken);
-        var status = await booth.GetFromJsonAsync<JsonElement>("v1/status");
-        Assert.Equal("ready", status.GetProperty("state").GetString());
-        var configs = await booth.GetFromJsonAsync<JsonElement>("v1/configs");
-        Assert.True(configs.EnumerateArray().First(c => c.GetProperty("name").GetString() == "Standard").GetProperty("available").GetBoolean());
-
         var image = Support.Jpeg(600, 400);
+        Assert.Equal(("unauthorized", false), await Serving(booth));
+        Assert.Equal(HttpStatusCode.Forbidden, (await booth.PostAsync("v1/jobs", Support.Upload("booth-job-0000", image))).StatusCode);
+        await Support.Enroll(server);
+        booth = Support.Booth(server, server.Settings.PairingToken);
+        Assert.Equal(("ready", true), await Serving(booth));
+
         var created = await booth.PostAsync("v1/jobs", Support.Upload("booth-job-0001", image));
         Assert.Equal(HttpStatusCode.Created, created.StatusCode);
         var receipt = await created.Content.ReadFromJsonAsync<JsonElement>();
@@ -82,9 +87,9 @@ public sealed class LocalApiTests
     public async Task A_denied_identity_makes_the_server_unauthorized_and_refuses_uploads()
     {
         await using var server = await Support.StartServer(Support.NewRoot());
-        var enrollment = RelayClient.ReadEnrollment(await Support.EnrollmentFile());
+        var enrollment = await Support.Enroll(server);
         (await Support.Relay.PostAsync($"stub/devices/{enrollment.DeviceId}/deny-local", null)).EnsureSuccessStatusCode();
-        server.Relay.ImportEnrollment(enrollment);
+        Assert.True(server.Relay.RequestRegisteredNameRefresh());
         await Support.Until(() => server.Relay.LocalAdmissionDenied, "denial");
         var booth = Support.Booth(server, server.Settings.PairingToken);
         Assert.Equal("unauthorized", (await booth.GetFromJsonAsync<JsonElement>("v1/status")).GetProperty("state").GetString());
