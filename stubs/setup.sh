@@ -1,14 +1,14 @@
 #!/usr/bin/env bash
-# Setup for the stand-ins (see README): installs CUPS with cups-pdf, Xvfb and GTK 3; starts cupsd
-# and adds two cups-pdf queues (BoothPhotos, BoothStrips); maps the relay service's host names to
-# 127.0.0.1; makes the relay stand-in's certificate and a CA bundle that trusts it; builds the
-# relay stand-in. Run as root; it is safe to run again.
+# Setup for the stand-ins (see README): installs CUPS with cups-pdf, Xvfb, GTK 3 and xmessage;
+# starts cupsd and adds two cups-pdf queues (BoothPhotos, BoothStrips); maps the relay service's
+# host names to 127.0.0.1; makes the relay stand-in's certificate and a CA bundle that trusts it;
+# builds the relay stand-in. Run as root; it is safe to run again.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 run="$here/.run"
 mkdir -p "$run"
 need=()
-for p in cups cups-client cups-bsd printer-driver-cups-pdf xvfb xauth libgtk-3-0 fonts-dejavu-core iproute2 util-linux openssl curl ca-certificates; do
+for p in cups cups-client cups-bsd printer-driver-cups-pdf xvfb xauth libgtk-3-0 x11-utils fonts-dejavu-core iproute2 util-linux openssl curl ca-certificates; do
   dpkg -s "$p" >/dev/null 2>&1 || need+=("$p")
 done
 if [ ${#need[@]} -gt 0 ]; then
