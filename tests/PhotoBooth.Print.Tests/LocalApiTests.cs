@@ -92,7 +92,7 @@ public sealed class LocalApiTests
         Assert.True(server.Relay.RequestRegisteredNameRefresh());
         await Support.Until(() => server.Relay.LocalAdmissionDenied, "denial");
         var booth = Support.Booth(server, server.Settings.PairingToken);
-        Assert.Equal("unauthorized", (await booth.GetFromJsonAsync<JsonElement>("v1/status")).GetProperty("state").GetString());
+        Assert.Equal(("unauthorized", false), await Serving(booth));
         Assert.Equal(HttpStatusCode.Forbidden, (await booth.PostAsync("v1/jobs", Support.Upload("denied-0001", Support.Jpeg(600, 400)))).StatusCode);
     }
 
