@@ -53,13 +53,14 @@ public sealed class PrintServer : IAsyncDisposable
   // Opened with FileShare.None and held until disposal, so a second server on the same root fails
   // here.
   instanceLock=new(Path.Combine(root,"server.lock"),FileMode.OpenOrCreate,FileAccess.ReadWrite,FileShare.None);
-  Queue=new(Path.Combine(root,"queue"));var settingsPath=Path.Combine(root,"settings.json");
+  // If the queue, settings or certificate step throws, DisposeAsync will never run; the lock must
+  // be released here.
+  try{Queue=new(Path.Combine(root,"queue"));var settingsPath=Path.Combine(root,"settings.json");
   Settings=File.Exists(settingsPath)?JsonSerializer.Deserialize<ServerSettings>(File.ReadAllText(settingsPath))??throw new InvalidDataException("Invalid settings"):ServerSettings.Default;
   // Stored settings go through the same validation as edits, and the file is rewritten with
   // owner-only permissions.
   SaveSettings(Settings);
-  // The constructor is throwing, so DisposeAsync will never run; the lock must be released here.
-  try{localCertificate=new LocalCertificate(root);}catch{instanceLock.Dispose();throw;}
+  localCertificate=new LocalCertificate(root);}catch{instanceLock.Dispose();throw;}
   this.relayTransport=relayTransport??new RelayHttpTransport("print_relay_");
   Relay=new RelayClient(Path.Combine(root,"relay"),Queue,ResolveRelayDestination,this.relayTransport);
   Registration=new BrowserRegistration(root,Relay,null);
