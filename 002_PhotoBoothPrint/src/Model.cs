@@ -9,7 +9,8 @@ public sealed record PrintJob(string Id,
     DateTimeOffset Created,
     JobState State,
     string Detail = "",
-    bool RelayManaged = false);
+    bool RelayManaged = false,
+    DateTimeOffset? Updated = null);
 
 public interface IPrinterAdapter
 {

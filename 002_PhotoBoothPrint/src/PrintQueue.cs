@@ -13,7 +13,7 @@ public sealed class PrintQueue
     /// instead of Queued. This means a restart never prints a job twice on its own. Persist writes
     /// that change at once.
     /// </summary>
-    public PrintQueue(string root){ this.root=root; Directory.CreateDirectory(root); if(!OperatingSystem.IsWindows()) File.SetUnixFileMode(root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); var p=Path.Combine(root,"jobs.json"); jobs=File.Exists(p)?(JsonSerializer.Deserialize<List<PrintJob>>(File.ReadAllText(p))??throw new InvalidDataException("Invalid journal")):[]; for(int i=0;i<jobs.Count;i++) if(jobs[i].State==JobState.HandingToOs) jobs[i]=jobs[i] with{State=JobState.NeedsOperator,Detail="Server restarted during OS handoff. Check OS queue before explicitly creating a reprint."}; Persist(); }
+    public PrintQueue(string root){ this.root=root; Directory.CreateDirectory(root); if(!OperatingSystem.IsWindows()) File.SetUnixFileMode(root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); var p=Path.Combine(root,"jobs.json"); jobs=File.Exists(p)?(JsonSerializer.Deserialize<List<PrintJob>>(File.ReadAllText(p))??throw new InvalidDataException("Invalid journal")):[]; for(int i=0;i<jobs.Count;i++) if(jobs[i].State==JobState.HandingToOs) jobs[i]=jobs[i] with{State=JobState.NeedsOperator,Detail="Server restarted during OS handoff. Check OS queue before explicitly creating a reprint.",Updated=DateTimeOffset.UtcNow}; Persist(); }
     /// <summary>
     /// The journal goes to a temp file, is flushed to disk and is then renamed over jobs.json, so a
     /// crash leaves either the whole old journal or the whole new one.
@@ -58,7 +58,7 @@ public sealed class PrintQueue
     }
     // Intentionally synchronous and lock-only: callers must not retain the lock across awaited adapter work.
     public void SetState(string id,JobState state,string detail)
-    { lock(sync){ int i=jobs.FindIndex(j=>j.Id==id); if(i<0)throw new KeyNotFoundException(); var old=jobs[i]; jobs[i]=old with{State=state,Detail=detail}; try{Persist();}catch{jobs[i]=old;throw;} } }
+    { lock(sync){ int i=jobs.FindIndex(j=>j.Id==id); if(i<0)throw new KeyNotFoundException(); var old=jobs[i]; jobs[i]=old with{State=state,Detail=detail,Updated=DateTimeOffset.UtcNow}; try{Persist();}catch{jobs[i]=old;throw;} } }
     /// <summary>
     /// The check and the state change happen under one lock, so only one caller can move a job out
     /// of Queued. SetState takes the same lock again, which Monitor allows.

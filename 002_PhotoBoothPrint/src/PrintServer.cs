@@ -144,6 +144,7 @@ public sealed class PrintServer : IAsyncDisposable
  {if(Interlocked.Exchange(ref disposed,1)!=0)return;try{await Registration.DisposeAsync();stop.Cancel();if(discoveryWorker!=null)await discoveryWorker.ConfigureAwait(false);discovery.Dispose();if(relayWorker!=null)await relayWorker.ConfigureAwait(false);if(worker!=null)try{await worker.ConfigureAwait(false);}catch(Exception ex){Volatile.Write(ref fatalError,"Queue shutdown: "+ex.Message);}foreach(var task in relayAuthorizations.Values)try{await task.ConfigureAwait(false);}catch{}}
   finally{try{if(app!=null)await app.DisposeAsync().ConfigureAwait(false);}finally{relayTransport.Dispose();localCertificate.Dispose();instanceLock.Dispose();stop.Dispose();admission.Dispose();}}}
  /// <summary>
- /// Any state other than the three named ones is reported as needs_operator.
+ /// Any state other than the three named ones is reported as needs_operator. updated_at is the last
+ /// state change, or the creation time while the job has had none.
  /// </summary>
- static object Receipt(PrintJob j)=>new{id=j.Id,idempotency_key=j.IdempotencyKey,config_name=j.Config,state=j.State switch{JobState.Queued=>"queued",JobState.HandingToOs=>"handing_to_os",JobState.SubmittedToOs=>"submitted_to_os",_=>"needs_operator"},detail_code=j.Detail,updated_at=j.Created};}
+ static object Receipt(PrintJob j)=>new{id=j.Id,idempotency_key=j.IdempotencyKey,config_name=j.Config,state=j.State switch{JobState.Queued=>"queued",JobState.HandingToOs=>"handing_to_os",JobState.SubmittedToOs=>"submitted_to_os",_=>"needs_operator"},detail_code=j.Detail,updated_at=j.Updated??j.Created};}
