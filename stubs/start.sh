@@ -5,11 +5,11 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 bash "$here/setup.sh"
-dotnet build "$here/../001_PhotoBoothPrintDesktop" -v q -nologo
+dotnet build "$here/../src/PhotoBooth.Print.Desktop" -v q -nologo
 exec "$here/private-network.sh" bash -c '
   if [ -z "${DISPLAY:-}" ]; then
     Xvfb :99 -screen 0 1280x1000x24 -nolisten tcp >/dev/null 2>&1 &
     export DISPLAY=:99
     sleep 1
   fi
-  exec dotnet "$1/../001_PhotoBoothPrintDesktop/bin/Debug/net10.0/PhotoBooth.Print.Desktop.dll"' bash "$here"
+  exec dotnet "$1/../src/PhotoBooth.Print.Desktop/bin/Debug/net10.0/PhotoBooth.Print.Desktop.dll"' bash "$here"
