@@ -89,12 +89,12 @@ public sealed class PrintServer : IAsyncDisposable
  public Task<string> DefaultPaper(string printer,CancellationToken token=default)=>adapter.DefaultPaper(printer,token);
  public Task<IReadOnlyList<DriverOption>> DriverOptions(string printer,CancellationToken token=default)=>adapter.Options(printer,token);
  public async Task Start()
- {var b=WebApplication.CreateSlimBuilder();
+ {var builder=WebApplication.CreateSlimBuilder();
   // 32,505,856 is 31 MiB: the 30 MiB image limit plus 1 MiB for the other fields and multipart
   // framing.
-  b.Services.Configure<FormOptions>(o=>{o.MultipartBodyLengthLimit=32_505_856;o.ValueLengthLimit=1024;o.ValueCountLimit=8;o.MultipartHeadersCountLimit=16;o.MultipartHeadersLengthLimit=4096;});
-  b.WebHost.ConfigureKestrel(o=>{o.Limits.MaxRequestBodySize=32_505_856;o.ListenAnyIP(Settings.Port);o.ListenAnyIP(HttpsPort,endpoint=>endpoint.UseHttps(localCertificate.Certificate));});
-  app=b.Build();
+  builder.Services.Configure<FormOptions>(o=>{o.MultipartBodyLengthLimit=32_505_856;o.ValueLengthLimit=1024;o.ValueCountLimit=8;o.MultipartHeadersCountLimit=16;o.MultipartHeadersLengthLimit=4096;});
+  builder.WebHost.ConfigureKestrel(o=>{o.Limits.MaxRequestBodySize=32_505_856;o.ListenAnyIP(Settings.Port);o.ListenAnyIP(HttpsPort,endpoint=>endpoint.UseHttps(localCertificate.Certificate));});
+  app=builder.Build();
   // Job uploads over plain HTTP are refused before the token check. Case and a trailing slash are
   // ignored so path variants are refused too.
   app.Use(async (context,next)=>{if(!context.Request.IsHttps&&HttpMethods.IsPost(context.Request.Method)&&string.Equals(context.Request.Path.Value?.TrimEnd('/'),"/v1/jobs",StringComparison.OrdinalIgnoreCase)){context.Response.StatusCode=StatusCodes.Status403Forbidden;return;}
@@ -102,9 +102,9 @@ public sealed class PrintServer : IAsyncDisposable
    if(context.Request.Headers.ContainsKey("Origin")){context.Response.StatusCode=StatusCodes.Status403Forbidden;return;}
    // Pairing is the only route reachable without the bearer token.
    if(HttpMethods.IsPost(context.Request.Method)&&context.Request.Path.Value=="/v1/pair"){await next(context);return;}
-   var a=Encoding.UTF8.GetBytes(context.Request.Headers.Authorization.ToString()); var s=Encoding.UTF8.GetBytes("Bearer "+Settings.PairingToken);
+   var presented=Encoding.UTF8.GetBytes(context.Request.Headers.Authorization.ToString()); var expected=Encoding.UTF8.GetBytes("Bearer "+Settings.PairingToken);
    // FixedTimeEquals also returns false when lengths differ, so no length check is needed first.
-   if(!CryptographicOperations.FixedTimeEquals(a,s)){context.Response.StatusCode=401;return;}await next(context);});
+   if(!CryptographicOperations.FixedTimeEquals(presented,expected)){context.Response.StatusCode=401;return;}await next(context);});
   app.MapPost("/v1/pair",(HttpContext context)=>localPairing.Handle(context));
   // Missing registration is reported ahead of a queue error.
   app.MapGet("/v1/status",(HttpContext context)=>Results.Ok(new{name=Settings.Name,protocol=1,os=Environment.OSVersion.Platform.ToString(),state=!Relay.CanAdmitLocal(LocalCertificateSha256)?"unauthorized":FatalError==null?"ready":"error",message=!Relay.CanAdmitLocal(LocalCertificateSha256)?"Printer registration needs owner attention in Pilot":FatalError,registeredPrinter=context.Request.IsHttps?Relay.RegisteredPrinter(LocalCertificateSha256):null}));
