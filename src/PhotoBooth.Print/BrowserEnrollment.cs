@@ -120,12 +120,12 @@ public sealed class BrowserEnrollmentSession : IAsyncDisposable
         // The raw target is parsed exactly as sent; percent-encoded values fail the lowercase hex
         // checks.
         var target = context.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpRequestFeature>()?.RawTarget;
-        if (stop.IsCancellationRequested) { context.Response.StatusCode = 410; return; }
+        if (stop.IsCancellationRequested) { context.Response.StatusCode = StatusCodes.Status410Gone; return; }
         if (CallbackUri is null || context.Request.Method != "GET" || context.Request.Host.Value != CallbackUri.Authority ||
-            !IPAddress.Loopback.Equals(context.Connection.RemoteIpAddress) || context.Request.Headers.ContainsKey("Origin") || context.Request.ContentLength is > 0 || context.Request.Headers.ContainsKey("Transfer-Encoding") || !TryReadCallback(target, state, out var exportId)) { context.Response.StatusCode = 400; return; }
+            !IPAddress.Loopback.Equals(context.Connection.RemoteIpAddress) || context.Request.Headers.ContainsKey("Origin") || context.Request.ContentLength is > 0 || context.Request.Headers.ContainsKey("Transfer-Encoding") || !TryReadCallback(target, state, out var exportId)) { context.Response.StatusCode = StatusCodes.Status400BadRequest; return; }
         // Only the first valid callback completes the session; later ones get 409 even with the
         // right state.
-        if (Interlocked.CompareExchange(ref accepted, 1, 0) != 0) { context.Response.StatusCode = 409; return; }
+        if (Interlocked.CompareExchange(ref accepted, 1, 0) != 0) { context.Response.StatusCode = StatusCodes.Status409Conflict; return; }
         callback.TrySetResult(exportId);
         context.Response.ContentType = "text/plain; charset=utf-8";
         await context.Response.WriteAsync("Registration received. Return to Pilot Booth Server.");

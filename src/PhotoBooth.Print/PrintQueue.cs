@@ -25,7 +25,7 @@ public sealed class PrintQueue
         if(key.Length<8||key.Length>128||key.Any(char.IsControl)) throw new ArgumentException("Idempotency-Key must be 8–128 characters");
         // The cap is 30 × 1024 × 1024 = 31457280 bytes. The SOI/EOI marker check is cheap and runs
         // before any decoding.
-        if(image.Length<4||image.Length>31457280||image[0]!=0xff||image[1]!=0xd8||image[^2]!=0xff||image[^1]!=0xd9) throw new ArgumentException("Expected a complete JPEG, maximum 30 MiB");
+        if(image.Length<4||image.Length>RelayValidation.MaxImageBytes||image[0]!=0xff||image[1]!=0xd8||image[^2]!=0xff||image[^1]!=0xd9) throw new ArgumentException("Expected a complete JPEG, maximum 30 MiB");
         int width,height;
         using(var data=SKData.CreateCopy(image))using(var codec=SKCodec.Create(data))
         {

@@ -104,7 +104,7 @@ public sealed class PrintServer : IAsyncDisposable
    if(HttpMethods.IsPost(context.Request.Method)&&context.Request.Path.Value=="/v1/pair"){await next(context);return;}
    var presented=Encoding.UTF8.GetBytes(context.Request.Headers.Authorization.ToString()); var expected=Encoding.UTF8.GetBytes("Bearer "+Settings.PairingToken);
    // FixedTimeEquals also returns false when lengths differ, so no length check is needed first.
-   if(!CryptographicOperations.FixedTimeEquals(presented,expected)){context.Response.StatusCode=401;return;}await next(context);});
+   if(!CryptographicOperations.FixedTimeEquals(presented,expected)){context.Response.StatusCode=StatusCodes.Status401Unauthorized;return;}await next(context);});
   app.MapPost("/v1/pair",(HttpContext context)=>localPairing.Handle(context));
   // Missing registration is reported ahead of a queue error.
   app.MapGet("/v1/status",(HttpContext context)=>Results.Ok(new{name=Settings.Name,protocol=1,os=Environment.OSVersion.Platform.ToString(),state=!Relay.CanAdmitLocal(LocalCertificateSha256)?"unauthorized":FatalError==null?"ready":"error",message=!Relay.CanAdmitLocal(LocalCertificateSha256)?"Printer registration needs owner attention in Pilot":FatalError,registeredPrinter=context.Request.IsHttps?Relay.RegisteredPrinter(LocalCertificateSha256):null}));
@@ -112,13 +112,13 @@ public sealed class PrintServer : IAsyncDisposable
   app.MapGet("/v1/jobs",(HttpContext ctx)=>Queue.Snapshot().FirstOrDefault(j=>j.IdempotencyKey==ctx.Request.Query["key"].ToString()) is {} j?Results.Ok(Receipt(j)):Results.NotFound());
   app.MapGet("/v1/jobs/{id}",(string id)=>Queue.Snapshot().FirstOrDefault(j=>j.Id==id) is {} j?Results.Ok(Receipt(j)):Results.NotFound());
    app.MapPost("/v1/jobs",async(HttpContext ctx)=>
-  {if(!ctx.Request.IsHttps||!Relay.CanAdmitLocal(LocalCertificateSha256))return Results.StatusCode(StatusCodes.Status403Forbidden);if(FatalError!=null)return Results.StatusCode(503);
+  {if(!ctx.Request.IsHttps||!Relay.CanAdmitLocal(LocalCertificateSha256))return Results.StatusCode(StatusCodes.Status403Forbidden);if(FatalError!=null)return Results.StatusCode(StatusCodes.Status503ServiceUnavailable);
    // At most two uploads at once. A zero timeout answers 429 rather than waiting. The try starts
    // after acquisition, so Release always matches a successful wait.
-   if(!await admission.WaitAsync(0,ctx.RequestAborted))return Results.StatusCode(429);
+   if(!await admission.WaitAsync(0,ctx.RequestAborted))return Results.StatusCode(StatusCodes.Status429TooManyRequests);
    try{
    if(!ctx.Request.HasFormContentType)return Results.BadRequest(new{error="Expected multipart/form-data"});
-   var form=await ctx.Request.ReadFormAsync(ctx.RequestAborted);var file=form.Files.GetFile("image");if(file==null||file.Length>31_457_280)return Results.BadRequest(new{error="Image required, maximum 30 MiB"});
+   var form=await ctx.Request.ReadFormAsync(ctx.RequestAborted);var file=form.Files.GetFile("image");if(file==null||file.Length>RelayValidation.MaxImageBytes)return Results.BadRequest(new{error="Image required, maximum 30 MiB"});
    // A retry with a known idempotency key falls back to the earlier job's destination, even if
    // that config name was since removed.
    var key=form["idempotency_key"].ToString();var requestedConfig=form["config_name"].ToString();var previous=Queue.Snapshot().FirstOrDefault(j=>j.IdempotencyKey==key);var config=Settings.Configs.FirstOrDefault(c=>c.Name==requestedConfig)??previous?.Destination;if(config==null)return Results.BadRequest(new{error="Unknown config"});

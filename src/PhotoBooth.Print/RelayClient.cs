@@ -22,7 +22,7 @@ public sealed record RelayEnvelope([property: JsonPropertyName("job_id")] string
  // The size and pixel limits match Enqueue: 31457280 bytes and 40,000,000 pixels. The key allows
  // only ASCII letters, digits and - _ : . characters. The hash must be 64 hex characters, which is
  // a 32-byte SHA-256 digest.
- if(!RelayValidation.IsIdentifier(JobId)||IdempotencyKey is null||IdempotencyKey.Length is<8 or>128||IdempotencyKey.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c!='-'&&c!='_'&&c!=':'&&c!='.')||ConfigName is not("Standard"or"Strip")||string.IsNullOrWhiteSpace(OutputSpec)||OutputSpec.Length>128||OutputSpec.Any(char.IsControl)||Width<1||Height<1||(long)Width*Height>40_000_000L||Label is null||Label.Length>200||Label.Any(char.IsControl)||ImageLength is<4 or>31_457_280||ImageMime!="image/jpeg"||ImageSha256 is null||ImageSha256.Length!=64||ImageSha256.Any(c=>!Uri.IsHexDigit(c)))throw new InvalidDataException("Invalid relay job metadata"); }
+ if(!RelayValidation.IsIdentifier(JobId)||IdempotencyKey is null||IdempotencyKey.Length is<8 or>128||IdempotencyKey.Any(c=>!char.IsAsciiLetterOrDigit(c)&&c!='-'&&c!='_'&&c!=':'&&c!='.')||ConfigName is not("Standard"or"Strip")||string.IsNullOrWhiteSpace(OutputSpec)||OutputSpec.Length>128||OutputSpec.Any(char.IsControl)||Width<1||Height<1||(long)Width*Height>40_000_000L||Label is null||Label.Length>200||Label.Any(char.IsControl)||ImageLength is<4 or>RelayValidation.MaxImageBytes||ImageMime!="image/jpeg"||ImageSha256 is null||ImageSha256.Length!=64||ImageSha256.Any(c=>!Uri.IsHexDigit(c)))throw new InvalidDataException("Invalid relay job metadata"); }
 }
 /// <summary>
 /// This computer's standing with the relay service: its enrollment, the relay jobs it took and the
