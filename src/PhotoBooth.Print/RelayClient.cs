@@ -133,7 +133,6 @@ public sealed class RelayClient
   if(printer.CompanyId!=current.CompanyId||printer.SiteId!=current.SiteId||printer.DeviceId!=current.DeviceId||string.IsNullOrWhiteSpace(printer.DeviceName)||printer.DeviceName.Length>120||printer.DeviceName.Any(char.IsControl))throw new InvalidDataException("Relay returned another printer");
   lock(sync){if(enrollment!=current)return;var stored=new LocalRegistration(certSha256,printer);Save(IdentityFile,stored);registration=stored;deniedCertificate=null;if(refreshPending&&printer.DeviceName!=refreshFrom)refreshPending=false;}}
  public RegisteredPrinterMetadata? RegisteredLocalIdentity(string certSha256){lock(sync)return enrollment is not null&&registration is{} r&&r.CertSha256==certSha256&&r.Printer.DeviceId==enrollment.DeviceId&&r.Printer.CompanyId==enrollment.CompanyId&&r.Printer.SiteId==enrollment.SiteId?r.Printer:null;}
- public RegisteredPrinterMetadata? RegisteredPrinter(string certSha256)=>RegisteredLocalIdentity(certSha256);
  RegisteredPrinterMetadata? Registered{get{lock(sync)return registration is{} r?RegisteredLocalIdentity(r.CertSha256):null;}}
  public string? RegisteredLocalName=>Registered?.DeviceName;
  public Uri? PrinterRenameUri=>Registered is{} printer?PrinterManagement.RenameUri(printer.DeviceId):null;
