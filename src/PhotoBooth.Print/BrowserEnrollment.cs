@@ -270,13 +270,13 @@ public sealed class BrowserRegistration : IAsyncDisposable
     }
     private async Task<BrowserRegistrationResult> Run(Func<Uri,Task>openBrowser,CancellationToken token)
     {
-        BrowserEnrollmentSession? session=null;var uncertain=false;var result=BrowserRegistrationResult.Interrupted;
+        BrowserEnrollmentSession? session=null;var uncertain=false;
         try
         {
             token.ThrowIfCancellationRequested();
-            if(relay.Status.Paired){result=BrowserRegistrationResult.AlreadyRegistered;return result;}
-            if(!relay.CanStartBrowserEnrollment){result=BrowserRegistrationResult.StorageUnavailable;return result;}
-            if(pending.Exists){result=BrowserRegistrationResult.ReconcileRequired;return result;}
+            if(relay.Status.Paired)return BrowserRegistrationResult.AlreadyRegistered;
+            if(!relay.CanStartBrowserEnrollment)return BrowserRegistrationResult.StorageUnavailable;
+            if(pending.Exists)return BrowserRegistrationResult.ReconcileRequired;
             var admissionGeneration=relay.CaptureBrowserEnrollmentGeneration();
             // The hook reads session only when a claim is about to go out. If the marker has not
             // been written by then, Read throws and the claim is never sent.
@@ -287,15 +287,15 @@ public sealed class BrowserRegistration : IAsyncDisposable
             pending.Advance(session.RequestId,"awaiting_owner");
             var enrollment=await session.Completion;token.ThrowIfCancellationRequested();
             // A refused import keeps the marker for reconciliation.
-            if(!relay.TryImportBrowserEnrollment(enrollment,admissionGeneration,token)){result=BrowserRegistrationResult.ReconcileRequired;return result;}
-            pending.Complete(session.RequestId);result=BrowserRegistrationResult.Registered;return result;
+            if(!relay.TryImportBrowserEnrollment(enrollment,admissionGeneration,token))return BrowserRegistrationResult.ReconcileRequired;
+            pending.Complete(session.RequestId);return BrowserRegistrationResult.Registered;
         }
         catch
         {
             // Failure after Prepare marks delivery as uncertain. If that write fails, the marker
             // keeps its last phase.
             if(uncertain&&session!=null)try{pending.Advance(session.RequestId,"delivery_uncertain");}catch{}
-            result=BrowserRegistrationResult.Interrupted;return result;
+            return BrowserRegistrationResult.Interrupted;
         }
         finally
         {
@@ -305,7 +305,7 @@ public sealed class BrowserRegistration : IAsyncDisposable
         }
     }
     public void Cancel()
-    {lock(sync){var token=runCancellation;if(token==null)return;token.Cancel();}}
+    {lock(sync)runCancellation?.Cancel();}
     public bool ResetInterruptedAttempt()
     {
         lock(sync){if(runCancellation!=null)return false;pending.Reset();return true;}
