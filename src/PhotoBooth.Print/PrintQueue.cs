@@ -13,12 +13,12 @@ public sealed class PrintQueue
     /// instead of Queued. This means a restart never prints a job twice on its own. Persist writes
     /// that change at once.
     /// </summary>
-    public PrintQueue(string root){ this.root=root; Directory.CreateDirectory(root); if(!OperatingSystem.IsWindows()) File.SetUnixFileMode(root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); var p=Path.Combine(root,"jobs.json"); jobs=File.Exists(p)?(JsonSerializer.Deserialize<List<PrintJob>>(File.ReadAllText(p))??throw new InvalidDataException("Invalid journal")):[]; for(int i=0;i<jobs.Count;i++) if(jobs[i].State==JobState.HandingToOs) jobs[i]=jobs[i] with{State=JobState.NeedsOperator,Detail="Server restarted during OS handoff. Check OS queue before explicitly creating a reprint.",Updated=DateTimeOffset.UtcNow}; Persist(); }
+    public PrintQueue(string root){ this.root=root; Directory.CreateDirectory(root); if(!OperatingSystem.IsWindows()) File.SetUnixFileMode(root,UnixFileMode.UserRead|UnixFileMode.UserWrite|UnixFileMode.UserExecute); var path=Path.Combine(root,"jobs.json"); jobs=File.Exists(path)?(JsonSerializer.Deserialize<List<PrintJob>>(File.ReadAllText(path))??throw new InvalidDataException("Invalid journal")):[]; for(int i=0;i<jobs.Count;i++) if(jobs[i].State==JobState.HandingToOs) jobs[i]=jobs[i] with{State=JobState.NeedsOperator,Detail="Server restarted during OS handoff. Check OS queue before explicitly creating a reprint.",Updated=DateTimeOffset.UtcNow}; Persist(); }
     /// <summary>
     /// The journal goes to a temp file, is flushed to disk and is then renamed over jobs.json, so a
     /// crash leaves either the whole old journal or the whole new one.
     /// </summary>
-    private void Persist(){ var p=Path.Combine(root,"jobs.json"); var t=p+".tmp"; using(var o=new FileStream(t,FileMode.Create,FileAccess.Write,FileShare.None)){ JsonSerializer.Serialize(o,jobs,Json); o.Flush(true); } File.Move(t,p,true); }
+    private void Persist(){ var path=Path.Combine(root,"jobs.json"); var temp=path+".tmp"; using(var stream=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None)){ JsonSerializer.Serialize(stream,jobs,Json); stream.Flush(true); } File.Move(temp,path,true); }
     public IReadOnlyList<PrintJob> Snapshot(){ lock(sync) return jobs.ToArray(); }
     public PrintJob Enqueue(string key,string config,byte[] image,PrinterConfig destination,string outputSpec="",bool relayManaged=false)
     {
@@ -48,7 +48,7 @@ public sealed class PrintQueue
             if(destination.Copies<1||destination.Copies>20)throw new ArgumentException("Copies must be 1–20");
             string id=Guid.NewGuid().ToString("N"); string file=Path.Combine(root,id+".jpg");
             // CreateNew fails instead of overwriting if the file already exists.
-            using(var o=new FileStream(file,FileMode.CreateNew,FileAccess.Write,FileShare.None)){o.Write(image);o.Flush(true);}
+            using(var stream=new FileStream(file,FileMode.CreateNew,FileAccess.Write,FileShare.None)){stream.Write(image);stream.Flush(true);}
             // Copying the options stops the caller's later changes from reaching the stored job.
             var verifiedDestination=destination with{DriverOptions=destination.DriverOptions is null?null:new Dictionary<string,string>(destination.DriverOptions,StringComparer.Ordinal)};
             // If the journal write fails, the in-memory entry and the image file are both rolled
@@ -80,8 +80,8 @@ public sealed class PrintQueue
                 // A skipped relay job stays Queued and is tried again on a later pass.
                 if(job.RelayManaged&&(beforeRelayHandoff is null||!await beforeRelayHandoff(job,token)))continue;
                 if(!BeginHandoff(job.Id))continue;
-                try{string o=await adapter.Submit(job,token);SetState(job.Id,JobState.SubmittedToOs,o+" — OS submission only; physical printing is not confirmed");}
-                catch(Exception x){SetState(job.Id,JobState.NeedsOperator,"OS handoff uncertain: "+x.Message+". Check OS queue; no automatic retry.");}
+                try{string output=await adapter.Submit(job,token);SetState(job.Id,JobState.SubmittedToOs,output+" — OS submission only; physical printing is not confirmed");}
+                catch(Exception ex){SetState(job.Id,JobState.NeedsOperator,"OS handoff uncertain: "+ex.Message+". Check OS queue; no automatic retry.");}
             }}
             finally{gate.Release();}
         }));
